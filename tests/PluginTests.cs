@@ -43,9 +43,9 @@ namespace Tests
       Assert.DoesNotContain("Config applied", Log.ToString());
 
       ViableTrinketsPlugin.GlobalAdrenalineCost.Value = 70f;
-      ViableTrinketsPlugin.HeartHealthRegen.Value = 50f;
       Frame(0.5f);
       Assert.Equal(50f, Shared("TrinketBronzeHealth").m_maxAdrenaline);
+      ViableTrinketsPlugin.HeartHealthRegen.Value = 50f;
       Frame(0.6f);
       Assert.Equal(70f, Shared("TrinketBronzeHealth").m_maxAdrenaline);
       Assert.Equal(1.5f, Effect("TrinketBronzeHealth").m_healthRegenMultiplier);
