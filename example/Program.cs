@@ -30,7 +30,10 @@ namespace Example
         else if (args[i] == "--server")
           (net = World.StartNetwork()).StartServer(int.Parse(args[i + 1]));
         else if (args[i] == "--client")
-          (net = World.StartNetwork()).Connect(args[i + 1].Split(':')[0], int.Parse(args[i + 1].Split(':')[1]));
+        {
+          string[] hostPort = args[i + 1].Split(':');
+          (net = World.StartNetwork()).Connect(hostPort[0], int.Parse(hostPort[1]));
+        }
       }
 
       ObjectDB db = World.BuildObjectDB();

@@ -119,10 +119,11 @@ public class ZNetPeer
 
     internal void Send(ZPackage package)
     {
+        byte[] data = package.GetArray();
         try
         {
-            m_writer.Write(package.GetArray().Length);
-            m_writer.Write(package.GetArray());
+            m_writer.Write(data.Length);
+            m_writer.Write(data);
         }
         catch (IOException)
         {
