@@ -55,7 +55,7 @@ namespace ViableTrinkets
                 if (hasEffectMethod != null)
                 {
                     object result = hasEffectMethod.Invoke(seMan, new object[] { wetHash });
-                    if (result is bool && (bool)result) return true;
+                    if (result is true) return true;
                 }
             }
             catch
@@ -70,8 +70,7 @@ namespace ViableTrinkets
                         BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                 }
                 if (statusEffectsField == null) return false;
-                object raw = statusEffectsField.GetValue(seMan);
-                System.Collections.IList effects = raw as System.Collections.IList;
+                System.Collections.IList effects = statusEffectsField.GetValue(seMan) as System.Collections.IList;
                 if (effects == null) return false;
                 for (int i = 0; i < effects.Count; i++)
                 {

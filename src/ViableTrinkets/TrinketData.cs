@@ -100,8 +100,7 @@ namespace ViableTrinkets
                             var drop = prefab.GetComponent<ItemDrop>();
                             if (drop != null && drop.m_itemData != null && drop.m_itemData.m_shared != null)
                             {
-                                var preferredShared = drop.m_itemData.m_shared;
-                                instance.m_shared.m_fullAdrenalineSE = preferredShared.m_fullAdrenalineSE;
+                                instance.m_shared.m_fullAdrenalineSE = drop.m_itemData.m_shared.m_fullAdrenalineSE;
                                 instance.m_shared.m_maxAdrenaline = cost;
                             }
                         }
@@ -236,8 +235,7 @@ namespace ViableTrinkets
                 var field = typeof(SEMan).GetField("m_statusEffects", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                 if (field != null)
                 {
-                    object raw = field.GetValue(seman);
-                    System.Collections.IList effects = raw as System.Collections.IList;
+                    System.Collections.IList effects = field.GetValue(seman) as System.Collections.IList;
                     if (effects != null)
                     {
                         for (int i = 0; i < effects.Count; i++)

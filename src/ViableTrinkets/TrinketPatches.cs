@@ -32,9 +32,7 @@ namespace ViableTrinkets
             if (restore <= 0) return;
             HitData lastHit = GetLastHit(__instance);
             if (lastHit == null) return;
-            Character attackerChar = lastHit.GetAttacker();
-            if (attackerChar == null) return;
-            Player player = attackerChar as Player;
+            Player player = lastHit.GetAttacker() as Player;
             if (player == null) return;
             try
             {
