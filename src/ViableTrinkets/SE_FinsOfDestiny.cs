@@ -80,8 +80,6 @@ namespace ViableTrinkets
                     string t = effect.m_name ?? "";
                     if (n.IndexOf("Wet", StringComparison.OrdinalIgnoreCase) >= 0) return true;
                     if (t.IndexOf("Wet", StringComparison.OrdinalIgnoreCase) >= 0) return true;
-                    if (n.IndexOf("wet", StringComparison.OrdinalIgnoreCase) >= 0) return true;
-                    if (t.IndexOf("wet", StringComparison.OrdinalIgnoreCase) >= 0) return true;
                 }
             }
             catch

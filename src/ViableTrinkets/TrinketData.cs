@@ -101,7 +101,6 @@ namespace ViableTrinkets
                             if (drop != null && drop.m_itemData != null && drop.m_itemData.m_shared != null)
                             {
                                 instance.m_shared.m_fullAdrenalineSE = drop.m_itemData.m_shared.m_fullAdrenalineSE;
-                                instance.m_shared.m_maxAdrenaline = cost;
                             }
                         }
                     }
