@@ -59,9 +59,9 @@ namespace ViableTrinkets
                 }
                 else
                 {
-                    if (original is not SE_Stats sest) continue;
-                    if (go.name != "TrinketFlametalStaminaHealth") sest.m_ttl = ViableTrinketsPlugin.GlobalDuration.Value;
-                    ApplyEffect(go.name, sest);
+                    if (original is not SE_Stats stats) continue;
+                    if (go.name != "TrinketFlametalStaminaHealth") stats.m_ttl = ViableTrinketsPlugin.GlobalDuration.Value;
+                    ApplyEffect(go.name, stats);
                 }
             }
         }
